@@ -148,8 +148,8 @@ namespace CopySourceCodeForPackage
                     {
                         break;
                     }
-                    // While the flag is set, a dequeued batch is not written.
-                    if (!isDatabaseUpdate)
+                    // A batch dequeued while another worker writes waits for it.
+                    lock (updateDataBaseQueue)
                     {
                         isDatabaseUpdate = true;
                         var items2 = new List<OctopusInfoModelForDb>();
@@ -161,8 +161,8 @@ namespace CopySourceCodeForPackage
                             // rows are committed.
                             BoreOctopus.App.Core.OctopusClassLibrary.Helper.DictionaryExtension.Update(ModelsDictionary, value.Id, value);
                         }
-                        // The true argument writes the whole batch inside one transaction.
-                        SqLiteHelper.DataBase.UpdateAll(items2, true);
+                        // New and known rows alike are written, the whole batch inside one transaction.
+                        SqLiteHelper.DataBase.InsertAll(items2, "OR REPLACE", true);
                         isDatabaseUpdate = false;
                     }
                 }
@@ -190,7 +190,7 @@ namespace CopySourceCodeForPackage
                     {
                         break;
                     }
-                    if (!isDatabaseUpdate)
+                    lock (updateDataBaseQueue)
                     {
                         isDatabaseUpdate = true;
                         var items2 = new List<OctopusInfoModelForDb>();
@@ -201,8 +201,8 @@ namespace CopySourceCodeForPackage
                             BoreOctopus.App.Core.OctopusClassLibrary.Helper.DictionaryExtension.Update(ModelsDictionary, value.Id, value);
                         }
                         // Rows go in as one transaction. An Id that already exists in the table
-                        // makes InsertAll throw.
-                        SqLiteHelper.DataBase.InsertAll(items2, true);
+                        // has its row replaced.
+                        SqLiteHelper.DataBase.InsertAll(items2, "OR REPLACE", true);
                         isDatabaseUpdate = false;
                     }
                 }

@@ -143,22 +143,21 @@ public class OctopusFootDataManager {
                     if (!updateDataBaseQueue.TryDequeue(out var item)) {
                         break;
                     }
-                    if (isDatabaseUpdate) {
-                        continue;
-                    }
+                    // A batch dequeued while another worker writes waits for it.
+                    lock (updateDataBaseQueue) {
+                        isDatabaseUpdate = true;
+                        var updatedItems = new List<OctopusFootModelForDb>();
+                        foreach (var target in item) {
+                            var tempValue = new OctopusFootModelForDb(target);
+                            updatedItems.Add(tempValue);
+                            // Each record is written on its own with InsertOrReplace, so an existing
+                            // row with the same key is overwritten.
+                            SqLiteHelper.DataBase.InsertOrReplace(tempValue);
+                            ModelsDictionary.Update(target.Id, target);
+                        }
 
-                    isDatabaseUpdate = true;
-                    var updatedItems = new List<OctopusFootModelForDb>();
-                    foreach (var target in item) {
-                        var tempValue = new OctopusFootModelForDb(target);
-                        updatedItems.Add(tempValue);
-                        // Each record is written on its own with InsertOrReplace, so an existing
-                        // row with the same key is overwritten.
-                        SqLiteHelper.DataBase.InsertOrReplace(tempValue);
-                        ModelsDictionary.Update(target.Id, target);
+                        isDatabaseUpdate = false;
                     }
-
-                    isDatabaseUpdate = false;
                 }
             }) {
                 Priority = ThreadPriority.Highest
@@ -180,19 +179,18 @@ public class OctopusFootDataManager {
                     if (!updateDataBaseQueue.TryDequeue(out var item)) {
                         break;
                     }
-                    if (isDatabaseUpdate) {
-                        continue;
+                    lock (updateDataBaseQueue) {
+                        isDatabaseUpdate = true;
+                        var updatedItems = new List<OctopusFootModelForDb>();
+                        foreach (var target in item) {
+                            updatedItems.Add(new OctopusFootModelForDb(target));
+                            ModelsDictionary.Update(target.Id, target);
+                        }
+                        // The whole batch goes in one InsertAll call run in a transaction, after the
+                        // cache has already been updated; an existing row with the same key is replaced.
+                        SqLiteHelper.DataBase.InsertAll(updatedItems, "OR REPLACE", true);
+                        isDatabaseUpdate = false;
                     }
-                    isDatabaseUpdate = true;
-                    var updatedItems = new List<OctopusFootModelForDb>();
-                    foreach (var target in item) {
-                        updatedItems.Add(new OctopusFootModelForDb(target));
-                        ModelsDictionary.Update(target.Id, target);
-                    }
-                    // The whole batch goes in one InsertAll call run in a transaction, after the
-                    // cache has already been updated.
-                    SqLiteHelper.DataBase.InsertAll(updatedItems, true);
-                    isDatabaseUpdate = false;
                 }
             }) {
                 Priority = ThreadPriority.Highest

@@ -260,9 +260,8 @@ namespace CopySourceCodeForPackage
         static void UpdateDataBase(IEnumerable<OctopusGroupModel> items)
         {
             updateDataBaseQueue.Enqueue(items);
-            // The flag is meant to stop a second worker from starting while one is running, but it
-            // is checked and set without synchronisation. A batch queued just as a worker finishes
-            // can stay in the queue until the next call.
+            // The flag stops a second worker from starting while one is writing; that worker
+            // picks this batch up on a later pass.
             if (isDatabaseUpdate)
             {
                 return;
@@ -275,9 +274,8 @@ namespace CopySourceCodeForPackage
                     {
                         break;
                     }
-                    // A worker that dequeues a batch while another worker holds the flag skips
-                    // that batch, so it is never written.
-                    if (!isDatabaseUpdate)
+                    // A worker that dequeues a batch while another worker writes waits for it.
+                    lock (updateDataBaseQueue)
                     {
                         isDatabaseUpdate = true;
                         foreach (OctopusGroupModel item in dataList)
@@ -312,7 +310,7 @@ namespace CopySourceCodeForPackage
                     {
                         break;
                     }
-                    if (!isDatabaseUpdate)
+                    lock (updateDataBaseQueue)
                     {
                         isDatabaseUpdate = true;
                         List<OctopusGroupModelForDb> componentContentModel = new List<OctopusGroupModelForDb>();
@@ -322,9 +320,9 @@ namespace CopySourceCodeForPackage
                             OctopusDataManager.UpdateAll(item.OctopusCollection);
                             OctopusGroupModelsDictionary.Update(item.Id, item);
                         }
-                        // All rows of the batch go in one call; the second argument asks
-                        // SQLite-net to run it as a single transaction.
-                        SqLiteHelper.DataBase.InsertAll(componentContentModel, true);
+                        // All rows of the batch go in one call, an existing Id replaced; the last
+                        // argument asks SQLite-net to run it as a single transaction.
+                        SqLiteHelper.DataBase.InsertAll(componentContentModel, "OR REPLACE", true);
                         isDatabaseUpdate = false;
                     }
                 }
