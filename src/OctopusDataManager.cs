@@ -16,7 +16,7 @@ namespace CopySourceCodeForPackage
     {
         private static bool isDatabaseUpdate;
         readonly static ConcurrentQueue<IEnumerable<OctopusInfoModel>> updateDataBaseQueue = new ConcurrentQueue<IEnumerable<OctopusInfoModel>>();
-        public static Dictionary<string, OctopusInfoModel> ModelsDictionary = new Dictionary<string, OctopusInfoModel>();
+        public static ConcurrentDictionary<string, OctopusInfoModel> ModelsDictionary = new ConcurrentDictionary<string, OctopusInfoModel>();
 
         public static void TimeStart(Action action, string name)
         {
@@ -38,7 +38,7 @@ namespace CopySourceCodeForPackage
             {
                 // ToDictionary throws on a duplicate Id. TimeStart swallows that, so the old cache
                 // stays in place.
-                ModelsDictionary = SqLiteHelper.DataBase.Table<OctopusInfoModelForDb>().Select(x => new OctopusInfoModel(x)).ToDictionary(x => x.Id, x => x);
+                ModelsDictionary = new ConcurrentDictionary<string, OctopusInfoModel>(SqLiteHelper.DataBase.Table<OctopusInfoModelForDb>().Select(x => new OctopusInfoModel(x)).ToDictionary(x => x.Id, x => x));
             }, $"加载章鱼脚本数据库");
         }
 
@@ -88,7 +88,7 @@ namespace CopySourceCodeForPackage
 
         public static void Delete(OctopusInfoModel item)
         {
-            ModelsDictionary.Remove(item.Id);
+            ModelsDictionary.TryRemove(item.Id, out _);
             SqLiteHelper.DataBase.Delete(new OctopusInfoModelForDb(item));
             // A null or empty FootCollection skips step deletion.
             if (item.FootCollection?.Any() == true)

@@ -15,7 +15,7 @@ namespace CopySourceCodeForPackage {
 public class OctopusFootDataManager {
 
         private static readonly ConcurrentQueue<IEnumerable<OctopusFootModel>> updateDataBaseQueue = new ConcurrentQueue<IEnumerable<OctopusFootModel>>();
-        public static Dictionary<string, OctopusFootModel> ModelsDictionary = new Dictionary<string, OctopusFootModel>();
+        public static ConcurrentDictionary<string, OctopusFootModel> ModelsDictionary = new ConcurrentDictionary<string, OctopusFootModel>();
         static bool isDatabaseUpdate = false;
         /// <summary>
         /// 全局计时
@@ -40,10 +40,10 @@ public class OctopusFootDataManager {
                 // ModelsDictionary is only reassigned after ToDictionary succeeds. If loading
                 // throws, for example on two rows with the same Id, TimeStart swallows it and the
                 // previous cache stays.
-                ModelsDictionary = SqLiteHelper.DataBase.Table<OctopusFootModelForDb>()
+                ModelsDictionary = new ConcurrentDictionary<string, OctopusFootModel>(SqLiteHelper.DataBase.Table<OctopusFootModelForDb>()
                                                     .Select(x => new OctopusFootModel(x))
                                                     .Where(x => x.Script != null)
-                                                    .ToDictionary(x => x.Id, x => x);
+                                                    .ToDictionary(x => x.Id, x => x));
             }, $"加载章鱼脚本数据库");
         }
 
@@ -201,7 +201,7 @@ public class OctopusFootDataManager {
         public static void Delete(OctopusFootModel item) {
             // Removed from the cache first, then deleted from the database synchronously on the
             // calling thread.
-            ModelsDictionary.Remove(item.Id);
+            ModelsDictionary.TryRemove(item.Id, out _);
             SqLiteHelper.DataBase.Delete(new OctopusFootModelForDb(item));
         }
 

@@ -42,16 +42,16 @@ namespace CopySourceCodeForPackage
 
         /// <summary>
         /// Cache of groups keyed by Id. It is read and written from the caller's thread and from
-        /// the background update and insert threads without a lock.
+        /// the background update and insert threads, so it is a ConcurrentDictionary.
         /// </summary>
-        public static Dictionary<string, OctopusGroupModel> OctopusGroupModelsDictionary = new Dictionary<string, OctopusGroupModel>();
+        public static ConcurrentDictionary<string, OctopusGroupModel> OctopusGroupModelsDictionary = new ConcurrentDictionary<string, OctopusGroupModel>();
         private static bool isDatabaseUpdate = false;
         private static readonly ConcurrentQueue<IEnumerable<OctopusGroupModel>> updateDataBaseQueue = new ConcurrentQueue<IEnumerable<OctopusGroupModel>>();
         public static void Reset()
         {
             // Replaces the whole cache with what the table holds now, so any unsaved edits in
             // cached models are dropped. Duplicate Ids in the table make ToDictionary throw.
-            OctopusGroupModelsDictionary = SqLiteHelper.DataBase.Table<OctopusGroupModelForDb>().Select(x => new OctopusGroupModel(x)).ToDictionary(x => x.Id, x => x);
+            OctopusGroupModelsDictionary = new ConcurrentDictionary<string, OctopusGroupModel>(SqLiteHelper.DataBase.Table<OctopusGroupModelForDb>().Select(x => new OctopusGroupModel(x)).ToDictionary(x => x.Id, x => x));
         }
         public static OctopusGroupModel Get(string id)
         {
@@ -104,7 +104,7 @@ namespace CopySourceCodeForPackage
         {
             // The cache entry is removed before the database row. If the delete throws, the cache
             // and the table disagree.
-            OctopusGroupModelsDictionary.Remove(item.Id);
+            OctopusGroupModelsDictionary.TryRemove(item.Id, out _);
 
             SqLiteHelper.DataBase.Delete(new OctopusGroupModelForDb(item));
             if (item.OctopusCollection?.Any()==true)
@@ -170,7 +170,7 @@ namespace CopySourceCodeForPackage
             }
             foreach (var componentContentModelForDb in octopusGroupModelForDbs)
             {
-                OctopusGroupModelsDictionary.Remove(componentContentModelForDb.Id);
+                OctopusGroupModelsDictionary.TryRemove(componentContentModelForDb.Id, out _);
             }
             if (!Directory.Exists(octopusPath))
             {
@@ -199,9 +199,17 @@ namespace CopySourceCodeForPackage
                 {
                     var jsonData = fileInfos[g].FullName;
 
-                    // A list file that cannot be read or parsed throws here, and this ends the
-                    // background thread. Files later in the folder are not handled on that run.
-                    var dataList = JsonHelper.DeserializeObject<List<string>>(File.ReadAllText(jsonData));
+                    // A list file that cannot be read or parsed is passed over and stays for a
+                    // later run; an exception here would end the whole process.
+                    List<string> dataList;
+                    try
+                    {
+                        dataList = JsonHelper.DeserializeObject<List<string>>(File.ReadAllText(jsonData));
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
 
                     if (dataList == null || dataList.Count == 0)
                     {

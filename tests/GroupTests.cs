@@ -69,6 +69,20 @@ namespace CopySourceCodeForPackage.Tests
         }
 
         [Fact]
+        public void Save_LeavesTheCachesReadableWhileTheWritersFillThem()
+        {
+            OctopusGroupDataManager.UpdateAll(Enumerable.Range(0, 300).Select(i => Group("grace-" + i, i, "grace-" + i + "-s")).ToList());
+            // Reading the caches while the writer threads add to them throws nothing and loses no entry.
+            for (int i = 0; i < 100000 && OctopusFootDataManager.CountAll(x => x.Id.StartsWith("grace-")) < 600; i++)
+            {
+                OctopusGroupDataManager.GetAll(x => true);
+                OctopusDataManager.GetAll(x => true);
+            }
+            Assert.True(Support.Until(() => OctopusGroupDataManager.CountAll(x => x.Id.StartsWith("grace-")) == 300
+                && OctopusDataManager.CountAll(x => x.Id.StartsWith("grace-")) == 300 && OctopusFootDataManager.CountAll(x => x.Id.StartsWith("grace-")) == 600));
+        }
+
+        [Fact]
         public void Delete_RemovesTheGroupWithItsScriptsAndSteps()
         {
             var group = Group("gdelete-1", 0, "gdelete-1-s1", "gdelete-1-s2");
@@ -146,9 +160,14 @@ namespace CopySourceCodeForPackage.Tests
             var alreadyGone = Path.Combine(DeleteListFolder, "already-gone.json");
             JsonHelper.SaveToFile(new[] { folder }, leftOver);
             JsonHelper.SaveToFile(new[] { Path.Combine(ProductPaths.AppFolder, "gleft-gone") }, alreadyGone);
+            // A list that can't be parsed is passed over and stays; the others are still done.
+            var unreadable = Path.Combine(DeleteListFolder, "unreadable.json");
+            File.WriteAllText(unreadable, "[");
 
             OctopusGroupDataManager.DeleteDirectoryBackground();
             Assert.True(Support.Until(() => !Directory.Exists(folder) && !File.Exists(leftOver) && !File.Exists(alreadyGone)));
+            Assert.True(File.Exists(unreadable));
+            File.Delete(unreadable);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace BoreOctopus.App.Core.OctopusClassLibrary.Helper
         /// <summary>
         /// Adds the entry, or replaces the value of an existing key.
         /// </summary>
-        public static void Update<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue value)
+        public static void Update<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
         {
             dictionary[key] = value;
         }
