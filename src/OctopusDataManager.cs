@@ -39,7 +39,7 @@ namespace CopySourceCodeForPackage
                 // ToDictionary throws on a duplicate Id. TimeStart swallows that, so the old cache
                 // stays in place.
                 ModelsDictionary = new ConcurrentDictionary<string, OctopusInfoModel>(SqLiteHelper.DataBase.Table<OctopusInfoModelForDb>().Select(x => new OctopusInfoModel(x)).ToDictionary(x => x.Id, x => x));
-            }, $"加载章鱼脚本数据库");
+            }, "加载章鱼脚本数据库");
         }
 
         public static OctopusInfoModel Get(string id)
@@ -76,7 +76,7 @@ namespace CopySourceCodeForPackage
             var item = new OctopusInfoModelForDb(origin);
             // The cache changes before the database write. Readers see the new value at once,
             // while the row is saved later.
-            BoreOctopus.App.Core.OctopusClassLibrary.Helper.DictionaryExtension.Update(ModelsDictionary, item.Id, origin);
+            ModelsDictionary.Update(item.Id, origin);
             // This task is never awaited, so a failed InsertOrReplace goes unnoticed by the
             // caller.
             Task.Run(() =>
@@ -159,7 +159,7 @@ namespace CopySourceCodeForPackage
                             OctopusFootDataManager.UpdateAll(value.FootCollection);
                             // Each batch goes into the cache and its steps are saved before the
                             // rows are committed.
-                            BoreOctopus.App.Core.OctopusClassLibrary.Helper.DictionaryExtension.Update(ModelsDictionary, value.Id, value);
+                            ModelsDictionary.Update(value.Id, value);
                         }
                         // New and known rows alike are written, the whole batch inside one transaction.
                         SqLiteHelper.DataBase.InsertAll(items2, "OR REPLACE", true);
@@ -198,7 +198,7 @@ namespace CopySourceCodeForPackage
                         {
                             items2.Add(new OctopusInfoModelForDb(value));
                             OctopusFootDataManager.UpdateAll(value.FootCollection);
-                            BoreOctopus.App.Core.OctopusClassLibrary.Helper.DictionaryExtension.Update(ModelsDictionary, value.Id, value);
+                            ModelsDictionary.Update(value.Id, value);
                         }
                         // Rows go in as one transaction. An Id that already exists in the table
                         // has its row replaced.

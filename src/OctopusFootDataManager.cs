@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using BoreOctopus.App.Core.Controls;
 using BoreOctopus.App.Core.DataBase;
 using BoreOctopus.App.Core.OctopusClassLibrary.Helper;
@@ -44,7 +43,7 @@ public class OctopusFootDataManager {
                                                     .Select(x => new OctopusFootModel(x))
                                                     .Where(x => x.Script != null)
                                                     .ToDictionary(x => x.Id, x => x));
-            }, $"加载章鱼脚本数据库");
+            }, "加载章鱼脚本数据库");
         }
 
 

@@ -18,7 +18,7 @@ namespace CopySourceCodeForPackage
 {
     public class OctopusGroupDataManager
     {
-        public static string ShouldDeleteWhenStartUp = $"DeleteOctopusWhenRestart";
+        public static string ShouldDeleteWhenStartUp = "DeleteOctopusWhenRestart";
         /// <summary>
         /// Runs the action and swallows any exception it throws; the elapsed time is read into a
         /// local that nothing uses, so the caller gets no timing back and no error.
