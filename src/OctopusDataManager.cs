@@ -28,7 +28,6 @@ namespace CopySourceCodeForPackage
                 action();
             }
             catch { }
-            var time = stopwatch.Elapsed.TotalMilliseconds.ToString("0.##");
             stopwatch.Stop();
         }
 

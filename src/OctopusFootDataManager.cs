@@ -30,7 +30,6 @@ public class OctopusFootDataManager {
             catch (Exception) {
 
             }
-            var time = stopwatch.Elapsed.TotalMilliseconds.ToString("0.##");
             stopwatch.Stop();
         }
 
@@ -145,13 +144,10 @@ public class OctopusFootDataManager {
                     // A batch dequeued while another worker writes waits for it.
                     lock (updateDataBaseQueue) {
                         isDatabaseUpdate = true;
-                        var updatedItems = new List<OctopusFootModelForDb>();
                         foreach (var target in item) {
-                            var tempValue = new OctopusFootModelForDb(target);
-                            updatedItems.Add(tempValue);
                             // Each record is written on its own with InsertOrReplace, so an existing
                             // row with the same key is overwritten.
-                            SqLiteHelper.DataBase.InsertOrReplace(tempValue);
+                            SqLiteHelper.DataBase.InsertOrReplace(new OctopusFootModelForDb(target));
                             ModelsDictionary.Update(target.Id, target);
                         }
 

@@ -20,8 +20,8 @@ namespace CopySourceCodeForPackage
     {
         public static string ShouldDeleteWhenStartUp = "DeleteOctopusWhenRestart";
         /// <summary>
-        /// Runs the action and swallows any exception it throws; the elapsed time is read into a
-        /// local that nothing uses, so the caller gets no timing back and no error.
+        /// Runs the action and swallows any exception it throws, so the caller gets no timing back
+        /// and no error.
         /// </summary>
         public static void TimeStart(Action action, string name)
         {
@@ -34,8 +34,6 @@ namespace CopySourceCodeForPackage
             {
                 // ignored
             }
-
-            var elapsedMs = stopwatch.Elapsed.TotalMilliseconds.ToString("0.##");
 
             stopwatch.Stop();
         }
