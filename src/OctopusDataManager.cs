@@ -105,28 +105,28 @@ namespace CopySourceCodeForPackage
             {
                 return;
             }
-            var items2 = new List<OctopusInfoModel>();
-            var items3 = new List<OctopusInfoModel>();
+            var updatedItems = new List<OctopusInfoModel>();
+            var addedItems = new List<OctopusInfoModel>();
             foreach (var value in items)
             {
                 // Whether an item counts as an insert or an update depends on the in-memory cache
                 // only, not on what the database holds.
                 if (ModelsDictionary.ContainsKey(value.Id))
                 {
-                    items2.Add(value);
+                    updatedItems.Add(value);
                 }
                 else
                 {
-                    items3.Add(value);
+                    addedItems.Add(value);
                 }
             }
-            if (items2.Any())
+            if (updatedItems.Any())
             {
-                UpdateDataBase(items2);
+                UpdateDataBase(updatedItems);
             }
-            if (items3.Any())
+            if (addedItems.Any())
             {
-                InsertDataBase(items3);
+                InsertDataBase(addedItems);
             }
         }
 
@@ -151,17 +151,17 @@ namespace CopySourceCodeForPackage
                     lock (updateDataBaseQueue)
                     {
                         isDatabaseUpdate = true;
-                        var items2 = new List<OctopusInfoModelForDb>();
+                        var octopusInfoModelForDbs = new List<OctopusInfoModelForDb>();
                         foreach (var value in queuedItems)
                         {
-                            items2.Add(new OctopusInfoModelForDb(value));
+                            octopusInfoModelForDbs.Add(new OctopusInfoModelForDb(value));
                             OctopusFootDataManager.UpdateAll(value.FootCollection);
                             // Each batch goes into the cache and its steps are saved before the
                             // rows are committed.
                             ModelsDictionary.Update(value.Id, value);
                         }
                         // New and known rows alike are written, the whole batch inside one transaction.
-                        SqLiteHelper.DataBase.InsertAll(items2, "OR REPLACE", true);
+                        SqLiteHelper.DataBase.InsertAll(octopusInfoModelForDbs, "OR REPLACE", true);
                         isDatabaseUpdate = false;
                     }
                 }
@@ -192,16 +192,16 @@ namespace CopySourceCodeForPackage
                     lock (updateDataBaseQueue)
                     {
                         isDatabaseUpdate = true;
-                        var items2 = new List<OctopusInfoModelForDb>();
+                        var octopusInfoModelForDbs = new List<OctopusInfoModelForDb>();
                         foreach (var value in queuedItems)
                         {
-                            items2.Add(new OctopusInfoModelForDb(value));
+                            octopusInfoModelForDbs.Add(new OctopusInfoModelForDb(value));
                             OctopusFootDataManager.UpdateAll(value.FootCollection);
                             ModelsDictionary.Update(value.Id, value);
                         }
                         // Rows go in as one transaction. An Id that already exists in the table
                         // has its row replaced.
-                        SqLiteHelper.DataBase.InsertAll(items2, "OR REPLACE", true);
+                        SqLiteHelper.DataBase.InsertAll(octopusInfoModelForDbs, "OR REPLACE", true);
                         isDatabaseUpdate = false;
                     }
                 }

@@ -161,14 +161,14 @@ namespace CopySourceCodeForPackage
             }
             else
             {
-                foreach (var componentContentModel in octopusGroupModelForDbs)
+                foreach (var octopusGroupModelForDb in octopusGroupModelForDbs)
                 {
-                    SqLiteHelper.DataBase.Table<OctopusGroupModelForDb>().Delete(x => x.Id == componentContentModel.Id);
+                    SqLiteHelper.DataBase.Table<OctopusGroupModelForDb>().Delete(x => x.Id == octopusGroupModelForDb.Id);
                 }
             }
-            foreach (var componentContentModelForDb in octopusGroupModelForDbs)
+            foreach (var octopusGroupModelForDb in octopusGroupModelForDbs)
             {
-                OctopusGroupModelsDictionary.TryRemove(componentContentModelForDb.Id, out _);
+                OctopusGroupModelsDictionary.TryRemove(octopusGroupModelForDb.Id, out _);
             }
             if (!Directory.Exists(octopusPath))
             {
@@ -319,16 +319,16 @@ namespace CopySourceCodeForPackage
                     lock (updateDataBaseQueue)
                     {
                         isDatabaseUpdate = true;
-                        List<OctopusGroupModelForDb> componentContentModel = new List<OctopusGroupModelForDb>();
+                        List<OctopusGroupModelForDb> octopusGroupModelForDbs = new List<OctopusGroupModelForDb>();
                         foreach (OctopusGroupModel item in dataList)
                         {
-                            componentContentModel.Add(new OctopusGroupModelForDb(item));
+                            octopusGroupModelForDbs.Add(new OctopusGroupModelForDb(item));
                             OctopusDataManager.UpdateAll(item.OctopusCollection);
                             OctopusGroupModelsDictionary.Update(item.Id, item);
                         }
                         // All rows of the batch go in one call, an existing Id replaced; the last
                         // argument asks SQLite-net to run it as a single transaction.
-                        SqLiteHelper.DataBase.InsertAll(componentContentModel, "OR REPLACE", true);
+                        SqLiteHelper.DataBase.InsertAll(octopusGroupModelForDbs, "OR REPLACE", true);
                         isDatabaseUpdate = false;
                     }
                 }
